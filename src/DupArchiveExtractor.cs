@@ -4,7 +4,7 @@ namespace IxtaTo.DupArchiveExtract
 {
     class DupArchiveExtractor
     {
-        public void Run(bool onlyInstaller = false, string targetFolder = ".")
+        public void Run(bool onlyInstaller = false, string targetFolder = ".", bool ignoreErrors = false)
         {
             DupArchiveMiniExpander.Init("DupArchive_Installer_Extractor::log");
 
@@ -51,7 +51,7 @@ namespace IxtaTo.DupArchiveExtract
                     }
                     else
                     {
-                        DupArchiveMiniExpander.ExpandItems(archivePath, targetFolder);
+                        DupArchiveMiniExpander.ExpandItems(archivePath, targetFolder, ignoreErrors);
                     }
                     System.Console.WriteLine();
                     System.Console.WriteLine("\nSUCCCESSFUL EXTRACT.");

@@ -525,7 +525,7 @@ namespace IxtaTo.DupArchiveExtract
                     Directory.CreateDirectory(parentDirectory);
                 }
 
-                FileStream destFileStream = File.OpenWrite(destFilePath);
+                FileStream destFileStream = File.Create(destFilePath);
 
                 bool continueReading = false;
 
