@@ -551,6 +551,18 @@ namespace IxtaTo.DupArchiveExtract
 
         private static void validateExpandedFile(DupArchiveMiniWriteInfo writeInfo)
         {
+            // The header hash is the CRC-32 of the file; 32 zeros mean the file was not hashed
+            string expectedHash = writeInfo.currentFileHeader.hash;
+            if (expectedHash != "00000000000000000000000000000000")
+            {
+                string destFilePath = String.Format("{0}{1}{2}", writeInfo.destDirectory, Path.DirectorySeparatorChar, writeInfo.currentFileHeader.relativePath);
+                string hash = System.IO.Hashing.Crc32.HashToUInt32(File.ReadAllBytes(destFilePath)).ToString("x8");
+
+                if (hash != expectedHash)
+                {
+                    throw new Exception(String.Format("Hash of {0} is {1} but its header expects {2}", writeInfo.currentFileHeader.relativePath, hash, expectedHash));
+                }
+            }
         }
 
         private static void AppendGlobToFile(BinaryReader archiveReader, FileStream destFileStream, DupArchiveMiniWriteInfo writeInfo)

@@ -188,5 +188,38 @@ namespace IxtaTo.DupArchiveExtract.Tests
             Assert.Contains("../evil.txt", Read("err.txt"));
             Assert.DoesNotContain("SUCCCESSFUL EXTRACT.", output);
         }
+
+        private void SaveArchiveWithBrokenFile() => new Daf(false)
+            .File("a.txt", "first")
+            .File("bad.txt", "bXd data", Daf.Crc("bad data"))
+            .File("c.txt", "third")
+            .Save(Path.Combine(Site, "site.daf"));
+
+        [Fact]
+        public void StopsAtFileThatFailsItsHash()
+        {
+            SaveArchiveWithBrokenFile();
+
+            var (_, output) = Run("\n");
+
+            Assert.Contains("Error extracting bad.txt", output);
+            Assert.Matches("Error expanding installer subdirectory:.*bad\\.txt", output);
+            Assert.Contains("bad.txt", Read("err.txt"));
+            Assert.Equal("first", Read("a.txt"));
+            Assert.False(Exists("c.txt"));
+        }
+
+        [Fact]
+        public void IgnoreErrorsGoesOnPastBrokenFile()
+        {
+            SaveArchiveWithBrokenFile();
+
+            var (_, output) = Run("", "--ignore-errors");
+
+            Assert.Contains("Error extracting bad.txt", output);
+            Assert.Contains("Attempting recovery...", output);
+            Assert.Equal("third", Read("c.txt"));
+            Assert.Contains("SUCCCESSFUL EXTRACT.", output);
+        }
     }
 }
