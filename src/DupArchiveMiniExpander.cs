@@ -141,7 +141,14 @@ namespace IxtaTo.DupArchiveExtract
                     }
                     catch(PathTooLongException ex)
                     {
-                        LongPathHandler(ref writeInfo, writeInfo.currentFileHeader.relativePath);
+                        string longPath = writeInfo.currentFileHeader.relativePath;
+                        LongPathHandler(ref writeInfo, longPath);
+
+                        if (writeInfo.currentFileHeader.relativePath == longPath)
+                        {
+                            // Skipped: the file is left out and its globs are passed over below
+                            writeInfo.currentFileHeader = null;
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -192,6 +199,13 @@ namespace IxtaTo.DupArchiveExtract
                             {
                                 LongPathHandler(ref writeInfo, dirHeader.relativePath, "dir");
                             }
+                            break;
+
+                        case DupArchiveMiniItemHeaderType.Glob:
+                            archiveReader.BaseStream.Seek(archiveReader.BaseStream.Position - 3, SeekOrigin.Begin);
+
+                            //Skip glob of a skipped file
+                            DupArchiveMiniGlobHeader.ReadFromArchive(archiveReader, true);
                             break;
 
                         case DupArchiveMiniItemHeaderType.None:

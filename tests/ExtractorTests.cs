@@ -221,5 +221,42 @@ namespace IxtaTo.DupArchiveExtract.Tests
             Assert.Equal("third", Read("c.txt"));
             Assert.Contains("SUCCCESSFUL EXTRACT.", output);
         }
+
+        // Linux takes names of at most 255 bytes
+        private static readonly string LongName = new string('x', 296) + ".txt";
+
+        [Fact]
+        public void LongPathAnsweredCIsWrittenUnderASafeName()
+        {
+            new Daf().File(LongName, "long data").File("b.txt", "b").Save(Path.Combine(Site, "site.daf"));
+
+            var (_, output) = Run("C\n");
+
+            Assert.Contains("Long path has been encountered while extracting the file", output);
+            string safeName = Read("dup_replace_info.txt").Split(LongName + " to ")[1].Trim();
+            Assert.Matches(@"^\w{5}\.txt$", safeName);
+            Assert.Equal("long data", Read(safeName));
+            Assert.Equal("b", Read("b.txt"));
+        }
+
+        [Fact]
+        public void LongPathAnsweredSIsLeftOut()
+        {
+            string longDir = new string('y', 300);
+            new Daf()
+                .Dir(longDir)
+                .File(longDir + "/inside.txt", "inside")
+                .File(LongName, "long data")
+                .File("b.txt", "b")
+                .Save(Path.Combine(Site, "site.daf"));
+
+            var (_, output) = Run("S\nS\n");
+
+            // one prompt for the directory, none for the file inside it, one for the long file
+            Assert.Equal(2, Regex.Matches(output, "Long path has been encountered").Count);
+            Assert.Equal("b", Read("b.txt"));
+            Assert.Contains("SUCCCESSFUL EXTRACT.", output);
+            Assert.Equal(new[] { "b.txt", "site.daf" }, Directory.GetFiles(Site).Select(Path.GetFileName).OrderBy(f => f));
+        }
     }
 }
