@@ -555,7 +555,7 @@ namespace IxtaTo.DupArchiveExtract
                 destFileStream.Close();
 
                 //Validate expanded
-                validateExpandedFile(writeInfo);
+                validateExpandedFile(writeInfo, destFilePath);
             }
             else
             {
@@ -563,14 +563,18 @@ namespace IxtaTo.DupArchiveExtract
             }
         }
 
-        private static void validateExpandedFile(DupArchiveMiniWriteInfo writeInfo)
+        private static void validateExpandedFile(DupArchiveMiniWriteInfo writeInfo, string destFilePath)
         {
             // The header hash is the CRC-32 of the file; 32 zeros mean the file was not hashed
             string expectedHash = writeInfo.currentFileHeader.hash;
             if (expectedHash != "00000000000000000000000000000000")
             {
-                string destFilePath = String.Format("{0}{1}{2}", writeInfo.destDirectory, Path.DirectorySeparatorChar, writeInfo.currentFileHeader.relativePath);
-                string hash = System.IO.Hashing.Crc32.HashToUInt32(File.ReadAllBytes(destFilePath)).ToString("x8");
+                var crc = new System.IO.Hashing.Crc32();
+                using (var destFileStream = File.OpenRead(destFilePath))
+                {
+                    crc.Append(destFileStream);
+                }
+                string hash = crc.GetCurrentHashAsUInt32().ToString("x8");
 
                 if (hash != expectedHash)
                 {
