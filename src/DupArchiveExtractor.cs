@@ -41,10 +41,13 @@ namespace IxtaTo.DupArchiveExtract
 
                     System.Console.WriteLine();
 
-                    string archivePath = System.IO.Path.Combine(targetFolder, fileList[fileIndexToExtract]);
+                    string archivePath = fileList[fileIndexToExtract];
                     string archiveName = System.IO.Path.GetFileName(archivePath);
 
-                    System.Console.CursorVisible = false;
+                    if (!System.Console.IsOutputRedirected)
+                    {
+                        System.Console.CursorVisible = false;
+                    }
                     if (onlyInstaller)
                     {
                         DupArchiveMiniExpander.ExtractInstaller(archivePath, targetFolder);
@@ -62,6 +65,7 @@ namespace IxtaTo.DupArchiveExtract
             {
                 System.Console.WriteLine("Error expanding installer subdirectory:" + ex.Message);
                 System.Console.ReadLine();
+                System.Environment.Exit(1);
             }
         }
     }

@@ -41,7 +41,7 @@ namespace IxtaTo.DupArchiveExtract
 
         public static void ExtractInstaller(string archivePath, string destDirectory)
         {
-            BinaryReader archiveReader = new BinaryReader(File.Open(archivePath, FileMode.Open));
+            using BinaryReader archiveReader = new BinaryReader(File.Open(archivePath, FileMode.Open));
 
             // Archive Header
             var header = DupArchiveMiniHeader.ReadFromArchive(archiveReader);
@@ -94,7 +94,7 @@ namespace IxtaTo.DupArchiveExtract
 
         public static void ExpandItems(string archivePath, string destDirectory, bool ignoreErrors = false)
         {
-            BinaryReader archiveReader = new BinaryReader(File.Open(archivePath, FileMode.Open));
+            using BinaryReader archiveReader = new BinaryReader(File.Open(archivePath, FileMode.Open));
 
             // Archive Header
             var header = DupArchiveMiniHeader.ReadFromArchive(archiveReader);
@@ -136,8 +136,7 @@ namespace IxtaTo.DupArchiveExtract
                         var archiveSize = archiveReader.BaseStream.Length;
                         var percent = (archiveOffset * 100.0 / archiveSize);
 
-                        Console.SetCursorPosition(0, Console.CursorTop);
-                        Console.Write("Completed {0:0.0}%", percent);
+                        Console.Write("\rCompleted {0:0.0}%", percent);
                     }
                     catch(PathTooLongException ex)
                     {
@@ -168,7 +167,7 @@ namespace IxtaTo.DupArchiveExtract
                         {
                             Console.WriteLine("Attempting recovery...");
                             writeInfo.currentFileHeader = SeekNextFileHeader(archiveReader, lastOffsetPos);
-                            if (writeInfo.currentFileHeader == null)
+                            if (writeInfo.currentFileHeader == null && archiveReader.PeekChar() == -1)
                             {
                                 continueReading = false;
                             }
@@ -281,7 +280,7 @@ namespace IxtaTo.DupArchiveExtract
                     createAll = true;
                     shortenPath(ref writeInfo, relativeItemPath, type);
                 }
-                else if(command == "Q")
+                else if(command == "Q" || command == null)
                 {
                     Environment.Exit(0);
                 }
@@ -428,8 +427,7 @@ namespace IxtaTo.DupArchiveExtract
                                     reader.BaseStream.Seek(oldOffset, SeekOrigin.Begin);
                                 }
 
-                                Console.SetCursorPosition(0, Console.CursorTop);
-                                Console.Write("Scanning for next valid file. Scanned {0:0.0}% of total archive ...",
+                                Console.Write("\rScanning for next valid file. Scanned {0:0.0}% of total archive ...",
                                     (double)(oldOffset * 100L) / (double)reader.BaseStream.Length);
                                 if (reader.BaseStream.Position >= reader.BaseStream.Length)
                                 {
@@ -462,7 +460,13 @@ namespace IxtaTo.DupArchiveExtract
         {
             if (SeekAfterSequence(archiveReader, initialOffset))
             {
-                return DupArchiveMiniFileHeader.ReadFromArchive(archiveReader);
+                archiveReader.BaseStream.Seek(-3, SeekOrigin.Current);
+                if (ReadString(archiveReader, 3) == "<F>")
+                {
+                    return DupArchiveMiniFileHeader.ReadFromArchive(archiveReader);
+                }
+                // A directory is next: step back so that ExpandItems reads it
+                archiveReader.BaseStream.Seek(-3, SeekOrigin.Current);
             }
             return null;
         }
@@ -496,7 +500,7 @@ namespace IxtaTo.DupArchiveExtract
                             nextHeaderType = DupArchiveMiniItemHeaderType.Glob;
                             break;
                         default:
-                            throw new Exception(String.Format("Invalid header marker {$0}. Location:{1}", headerStart, archiveReader.BaseStream.Position));
+                            throw new Exception(String.Format("Invalid header marker {0}. Location:{1}", headerStart, archiveReader.BaseStream.Position));
                     }
                 }
                 else
@@ -504,7 +508,7 @@ namespace IxtaTo.DupArchiveExtract
                     nextHeaderType = DupArchiveMiniItemHeaderType.None;
                 }
             }
-            catch (Exception ex)
+            catch (EndOfStreamException ex)
             {
                 // No more data left to read. 
             }
@@ -539,7 +543,7 @@ namespace IxtaTo.DupArchiveExtract
                     Directory.CreateDirectory(parentDirectory);
                 }
 
-                FileStream destFileStream = File.Create(destFilePath);
+                using FileStream destFileStream = File.Create(destFilePath);
 
                 bool continueReading = false;
 
@@ -559,6 +563,7 @@ namespace IxtaTo.DupArchiveExtract
             }
             else
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(destFilePath));
                 using (File.Create(destFilePath)) { };
             }
         }

@@ -137,6 +137,7 @@ namespace IxtaTo.DupArchiveExtract.Tests
                 .File("wp-content/index.php", "<?php site")
                 .Dir("dup-installer")
                 .File("dup-installer/main.php", "<?php main")
+                .File("dup-installer/lib/empty.php", "")
                 .File("readme.txt", "site")
                 .Save(Path.Combine(Site, "site.daf"));
 
@@ -146,7 +147,7 @@ namespace IxtaTo.DupArchiveExtract.Tests
             Assert.Equal("<?php installer", Read("installer.php"));
             Assert.Equal("<?php main", Read("dup-installer/main.php"));
             var written = Directory.GetFiles(Site, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Site, f)).OrderBy(f => f);
-            Assert.Equal(new[] { "dup-installer/main.php", "installer.php", "site.daf" }, written);
+            Assert.Equal(new[] { "dup-installer/lib/empty.php", "dup-installer/main.php", "installer.php", "site.daf" }, written);
             Assert.False(Directory.Exists(Path.Combine(Site, "wp-content")));
         }
 
@@ -193,6 +194,9 @@ namespace IxtaTo.DupArchiveExtract.Tests
             .File("a.txt", "first")
             .File("bad.txt", "bXd data", Daf.Crc("bad data"))
             .File("c.txt", "third")
+            .File("worse.txt", "bXd data", Daf.Crc("bad data"))
+            .Dir("d")
+            .File("d/e.txt", "fifth")
             .Save(Path.Combine(Site, "site.daf"));
 
         [Fact]
@@ -219,7 +223,22 @@ namespace IxtaTo.DupArchiveExtract.Tests
             Assert.Contains("Error extracting bad.txt", output);
             Assert.Contains("Attempting recovery...", output);
             Assert.Equal("third", Read("c.txt"));
+            Assert.Equal("fifth", Read("d/e.txt"));
             Assert.Contains("SUCCCESSFUL EXTRACT.", output);
+        }
+
+        [Fact]
+        public void ReportsACorruptHeaderMarker()
+        {
+            string archive = Path.Combine(Site, "site.daf");
+            new Daf(false).File("a.txt", "first").File("c.txt", "third").Save(archive);
+            string text = File.ReadAllText(archive);
+            File.WriteAllText(archive, text.Remove(text.LastIndexOf("<F>"), 3).Insert(text.LastIndexOf("<F>"), "<X>"));
+
+            var (_, output) = Run("\n");
+
+            Assert.Contains("Invalid header marker <X>", output);
+            Assert.DoesNotContain("SUCCCESSFUL EXTRACT.", output);
         }
 
         // Linux takes names of at most 255 bytes
@@ -257,6 +276,17 @@ namespace IxtaTo.DupArchiveExtract.Tests
             Assert.Equal("b", Read("b.txt"));
             Assert.Contains("SUCCCESSFUL EXTRACT.", output);
             Assert.Equal(new[] { "b.txt", "site.daf" }, Directory.GetFiles(Site).Select(Path.GetFileName).OrderBy(f => f));
+        }
+
+        [Fact]
+        public void LongPathQuitsWhenInputIsClosed()
+        {
+            new Daf().File(LongName, "long data").File("b.txt", "b").Save(Path.Combine(Site, "site.daf"));
+
+            var (_, output) = Run("");
+
+            Assert.DoesNotContain("Wrong command.", output);
+            Assert.False(Exists("b.txt"));
         }
     }
 }
