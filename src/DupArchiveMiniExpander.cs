@@ -533,16 +533,16 @@ namespace IxtaTo.DupArchiveExtract
             string destFilePath = writeInfo.GetCurrentDestFilePath();
             EnsureInsideDirectory(writeInfo.destDirectory, destFilePath);
 
+            string parentDirectory = Path.GetDirectoryName(destFilePath);
+
+            if (!File.Exists(parentDirectory))
+            {
+                //Can throw 
+                Directory.CreateDirectory(parentDirectory);
+            }
+
             if (writeInfo.currentFileHeader.fileSize > 0)
             {
-                string parentDirectory = Path.GetDirectoryName(destFilePath);
-
-                if (!File.Exists(parentDirectory))
-                {
-                    //Can throw 
-                    Directory.CreateDirectory(parentDirectory);
-                }
-
                 using FileStream destFileStream = File.Create(destFilePath);
 
                 bool continueReading = false;
@@ -563,7 +563,6 @@ namespace IxtaTo.DupArchiveExtract
             }
             else
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(destFilePath));
                 using (File.Create(destFilePath)) { };
             }
         }
