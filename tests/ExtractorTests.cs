@@ -233,7 +233,8 @@ namespace IxtaTo.DupArchiveExtract.Tests
             string archive = Path.Combine(Site, "site.daf");
             new Daf(false).File("a.txt", "first").File("c.txt", "third").Save(archive);
             string text = File.ReadAllText(archive);
-            File.WriteAllText(archive, text.Remove(text.LastIndexOf("<F>"), 3).Insert(text.LastIndexOf("<F>"), "<X>"));
+            int marker = text.LastIndexOf("<F>");
+            File.WriteAllText(archive, text.Remove(marker, 3).Insert(marker, "<X>"));
 
             var (_, output) = Run("\n");
 
