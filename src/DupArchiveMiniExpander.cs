@@ -373,15 +373,15 @@ namespace IxtaTo.DupArchiveExtract
         private static bool SeekAfterSequence(BinaryReader reader, long initialOffset)
         {
             reader.BaseStream.Seek(initialOffset, SeekOrigin.Begin);
-            bool isGlobVal = false;
-            bool isFileVal = false;
-            bool isValid = true;
+            bool isEntryNext = false;
+            bool isMarkerFound = false;
+            bool isGlobNext = true;
             DupArchiveMiniGlobHeader globHeader = new DupArchiveMiniGlobHeader();
-            string next3ch = "";
+            string nextMarker = "";
             long oldOffset = 0;
 
             System.Console.WriteLine("Searching for next file using header info.");
-            while (isValid)
+            while (isGlobNext)
             {
                 globHeader = DupArchiveMiniGlobHeader.ReadFromArchive(reader, false);
                 reader.BaseStream.Seek(globHeader.storedSize, SeekOrigin.Current);
@@ -390,39 +390,39 @@ namespace IxtaTo.DupArchiveExtract
                     oldOffset = reader.BaseStream.Position;
                     /**********try skip glob using calculated stored size******/
                     //Next should be glob or file
-                    next3ch = ReadString(reader, 3);
-                    isValid = next3ch == "<G>";
-                    isGlobVal = next3ch == "<D>" || next3ch == "<F>";
+                    nextMarker = ReadString(reader, 3);
+                    isGlobNext = nextMarker == "<G>";
+                    isEntryNext = nextMarker == "<D>" || nextMarker == "<F>";
 
-                    if (isValid || isGlobVal)
+                    if (isGlobNext || isEntryNext)
                     {
                         System.Console.WriteLine("Successfully skipped scan of {0} bytes of faulty data.", globHeader.storedSize);
                     }
 
-                    if (!isGlobVal)
+                    if (!isEntryNext)
                     {
                         reader.BaseStream.Seek(oldOffset, SeekOrigin.Begin);
                     }
                     /**********try skip glob using calculated stored size******/
 
                     /*************if not valid from above, do char by char scan******/
-                    if (!isValid && !isGlobVal)
+                    if (!isGlobNext && !isEntryNext)
                     {
                         System.Console.WriteLine("Header info approach failed. Switching to char-by-char search");
 
-                        while (!isFileVal)
+                        while (!isMarkerFound)
                         {
                             try
                             {
                                 reader.BaseStream.Seek(1, SeekOrigin.Current);
                                 oldOffset = reader.BaseStream.Position;
-                                next3ch = ReadString(reader, 3);
-                                isFileVal = next3ch == "<D>"
-                                    || next3ch == "<F>" || next3ch == "<G>";
-                                isGlobVal = next3ch == "<D>" || next3ch == "<F>";
-                                isValid = next3ch == "<G>";
+                                nextMarker = ReadString(reader, 3);
+                                isMarkerFound = nextMarker == "<D>"
+                                    || nextMarker == "<F>" || nextMarker == "<G>";
+                                isEntryNext = nextMarker == "<D>" || nextMarker == "<F>";
+                                isGlobNext = nextMarker == "<G>";
 
-                                if (!isGlobVal)
+                                if (!isEntryNext)
                                 {
                                     reader.BaseStream.Seek(oldOffset, SeekOrigin.Begin);
                                 }
@@ -443,7 +443,7 @@ namespace IxtaTo.DupArchiveExtract
                                 }                                
                             }
                         }
-                        isFileVal = false;
+                        isMarkerFound = false;
                         System.Console.WriteLine();
                     }
                 }
@@ -453,7 +453,7 @@ namespace IxtaTo.DupArchiveExtract
                 }
             }
 
-            return isGlobVal;
+            return isEntryNext;
         }
 
         private static DupArchiveMiniFileHeader SeekNextFileHeader(BinaryReader archiveReader, long initialOffset)
