@@ -428,7 +428,7 @@ namespace IxtaTo.DupArchiveExtract
                                 }
 
                                 Console.Write("\rScanning for next valid file. Scanned {0:0.0}% of total archive ...",
-                                    (double)(oldOffset * 100L) / (double)reader.BaseStream.Length);
+                                    (double)(oldOffset * 100L) / reader.BaseStream.Length);
                                 if (reader.BaseStream.Position >= reader.BaseStream.Length)
                                 {
                                     break;
@@ -563,7 +563,7 @@ namespace IxtaTo.DupArchiveExtract
             }
             else
             {
-                using (File.Create(destFilePath)) { };
+                using (File.Create(destFilePath)) { }
             }
         }
 

@@ -39,7 +39,7 @@ namespace IxtaTo.DupArchiveExtract
             byte[] bytes = new byte[miniHeader.relativePathLength];
             archiveReader.Read(bytes, 0, miniHeader.relativePathLength);
             miniHeader.relativePath = System.Text.Encoding.UTF8.GetString(bytes);
-            string unsafeCharacters = new String(Path.GetInvalidFileNameChars()) + new String(Path.GetInvalidPathChars()); ;
+            string unsafeCharacters = new String(Path.GetInvalidFileNameChars()) + new String(Path.GetInvalidPathChars());
 
             for (int i = 0; i < unsafeCharacters.Length; i++)
             {

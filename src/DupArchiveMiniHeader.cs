@@ -29,7 +29,7 @@ namespace IxtaTo.DupArchiveExtract
             }
 
             header.version = DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "V");
-            header.isCompressed = DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "C") == "true" ? true : false;
+            header.isCompressed = DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "C") == "true";
 
             // </A>
             charBuffer = new char[4];
