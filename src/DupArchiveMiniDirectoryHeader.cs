@@ -20,7 +20,7 @@ namespace IxtaTo.DupArchiveExtract
             miniHeader.permissions = DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "P");
             miniHeader.relativePathLength = int.Parse(DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "RPL"));
 
-            //<F>
+            //<RP>
             char[] charBuffer = new char[4];
             archiveReader.Read(charBuffer, 0, 4);
 
@@ -39,11 +39,11 @@ namespace IxtaTo.DupArchiveExtract
                 }
             }
 
-            //</F>
+            //</RP>
             charBuffer = new char[5];
             archiveReader.Read(charBuffer, 0, 5);
 
-            //Skip 4 spaces after </F>
+            //</D>
             charBuffer = new char[4];
             archiveReader.Read(charBuffer, 0, 4);
 

@@ -31,7 +31,7 @@ namespace IxtaTo.DupArchiveExtract
             miniHeader.hash = DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "HA");
             miniHeader.relativePathLength = int.Parse(DupArchiveHeaderMiniU.ReadStandardHeaderField(archiveReader, "RPL"));
 
-            //<F>
+            //<RP>
             char[] charBuffer = new char[4];
             archiveReader.Read(charBuffer, 0, 4);
 
@@ -50,11 +50,11 @@ namespace IxtaTo.DupArchiveExtract
                 }
             }
 
-            //</F>
+            //</RP>
             charBuffer = new char[5];
             archiveReader.Read(charBuffer, 0, 5);
 
-            //Skip 4 spaces after </F>
+            //</F>
             charBuffer = new char[4];
             archiveReader.Read(charBuffer, 0, 4);
 
